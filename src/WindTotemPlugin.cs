@@ -96,7 +96,7 @@ public sealed class WindTotemPlugin : BaseUnityPlugin
             Logger.LogError("Wind Totem initialization failed: " + exception);
             // Any patches already applied are removed after a failure, so no hook runs while the
             // prefab is null.
-            try { patches?.UnpatchSelf(); }
+            try { patches?.UnpatchAll(patches.Id); }
             catch (Exception cleanupException) { Logger.LogError("Patch rollback failed: " + cleanupException); }
             if (templateHolder) Destroy(templateHolder);
             prefab = null;
