@@ -89,7 +89,7 @@ namespace WindTotem.Tests
             LookAt(() => accept.transform.position);
             Press();
             return Find<ShipItem>(i => i.GetComponent<SaveablePrefab>().prefabIndex == WindTotemPlugin.QuestPrefabIndex &&
-                i.gameObject.scene.IsValid());
+                i.gameObject.activeInHierarchy);
         }
 
         /// <summary>
