@@ -11,15 +11,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { Name = name; }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -30,9 +27,8 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = Chainloader.loading };
-            Logger = new ManualLogSource(metadata.Name);
+            Info = new PluginInfo { Location = Chainloader.loading };
+            Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
         }
     }
 

@@ -151,7 +151,7 @@ public sealed class GoPointer : MonoBehaviour
 
 public sealed class SaveablePrefab : MonoBehaviour
 {
-    private static int lastInstanceId;
+    internal static int lastInstanceId;
     public int prefabIndex, instanceId, currentCrateId;
     public int parentObject = -1;
 
@@ -159,8 +159,7 @@ public sealed class SaveablePrefab : MonoBehaviour
 
     public void RegisterToSave()
     {
-        if (instanceId == 0) instanceId = lastInstanceId + 1;
-        lastInstanceId = Math.Max(lastInstanceId, instanceId);
+        if (instanceId == 0) instanceId = ++lastInstanceId;
         if (!SaveLoadManager.instance.currentPrefabs.Contains(this)) SaveLoadManager.instance.currentPrefabs.Add(this);
     }
 
@@ -209,10 +208,11 @@ public sealed class SaveLoadManager : MonoBehaviour
         {
             if (field[0] == "item")
             {
+                // The item gets its saved id back; it joins the save list again through its own code.
                 var item = Instantiate(PrefabsDirectory.instance.directory[int.Parse(field[1])], Parse(field, 3),
                     Quaternion.identity, FloatingOriginManager.instance.transform).GetComponent<SaveablePrefab>();
                 item.instanceId = int.Parse(field[2]);
-                item.RegisterToSave();
+                SaveablePrefab.lastInstanceId = Math.Max(SaveablePrefab.lastInstanceId, item.instanceId);
             }
             else if (field[0] == "quests") Quests.instance.currentQuests = field[1].Split(',').Select(int.Parse).ToArray();
             else if (field[0] == "wind") Wind.instance.LoadWind(Parse(field, 1));
@@ -284,7 +284,6 @@ public sealed class Wind : MonoBehaviour
     public static Vector3 currentWind, currentBaseWind;
     public Vector3 outCurrentBaseWind;
     public float minimumMagnitude = 4f, maximumMagnitude = 16f;
-    public float changeInterval = 5f;
     private Vector3 currentWindTarget;
     private float nextChange;
     private readonly System.Random random = new System.Random(20);
@@ -300,7 +299,7 @@ public sealed class Wind : MonoBehaviour
     {
         if (Time.time >= nextChange)
         {
-            nextChange = Time.time + changeInterval;
+            nextChange = Time.time + 5f;
             SetNewWindTarget();
         }
         currentWind = Vector3.Lerp(currentWind, currentWindTarget, Time.deltaTime);

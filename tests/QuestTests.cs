@@ -44,8 +44,9 @@ namespace WindTotem.Tests
             Assert.Contains(save, SaveLoadManager.instance.currentPrefabs);
             Assert.True(Vector3.Distance(Play.ReturnPoint, crate.transform.position) < 0.01f);
             var body = crate.itemRigidbodyC.GetBody();
+            for (int step = 0; step < 7; step++) Engine.Frame();
             Assert.False(body.useGravity);
-            Engine.Run(0.2f);
+            Engine.Frame();
             Assert.True(body.useGravity && !body.isKinematic);
             Play.Stand(Play.Giver.Source.position + new Vector3(0f, 0f, -6f));
             Assert.Null(Bubble(Play.Giver.transform));
