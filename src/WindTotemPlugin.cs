@@ -455,7 +455,7 @@ public sealed class QuestProgress
 
 internal static class QuestSave
 {
-    private const string Key = "BriviLin.WindTotem.Quest.v1";
+    internal const string Key = "BriviLin.WindTotem.Quest.v1";
     internal static QuestProgress Progress = new QuestProgress();
     internal static bool Valid = true;
 
@@ -510,7 +510,7 @@ internal static class QuestLoading
     private static void Prefix()
     {
         QuestSave.Reset();
-        GameState.modData?.Remove("BriviLin.WindTotem.Quest.v1");
+        GameState.modData?.Remove(QuestSave.Key);
     }
 }
 
