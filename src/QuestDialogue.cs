@@ -74,11 +74,11 @@ namespace WindTotem
             button.gameObject.SetActive(false);
             var originalSize = text.GetComponent<Renderer>().bounds.size;
             var backgroundSize = background.GetComponent<Renderer>().bounds.size;
-            var content2 = Wrap(content, 40);
+            var wrapped = Wrap(content, 40);
             // Glyphs are requested first so the bounds measured after setting the text include
             // every character.
-            text.font.RequestCharactersInTexture(content2, text.fontSize, text.fontStyle);
-            text.text = content2;
+            text.font.RequestCharactersInTexture(wrapped, text.fontSize, text.fontStyle);
+            text.text = wrapped;
             var textSize = text.GetComponent<Renderer>().bounds.size;
             var localScale = background.localScale;
             // The background grows by the change in text size. Width never drops below 35% of the
