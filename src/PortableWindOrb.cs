@@ -126,7 +126,7 @@ namespace WindTotem
     /// Lets the pointer select the orb through the totem base's own colliders, which would
     /// otherwise take the hit.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(GoPointer), "DoRaycast")]
+    [HarmonyPatch(typeof(GoPointer), "DoRaycast")]
     internal static class OrbPointerPriority
     {
         private const float Reach = 1.8f;
@@ -156,8 +156,8 @@ namespace WindTotem
             return true;
         }
 
-        [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPriority(Priority.First)]
+        [HarmonyPostfix]
+        [HarmonyPriority(Priority.First)]
         private static void Postfix(GoPointer __instance)
         {
             if (__instance.type == GoPointer.PointerType.MENU_POINTER && GameState.inCursorMenu) return;

@@ -112,7 +112,7 @@ public sealed class WindTotemPlugin : BaseUnityPlugin
             if (!instance || !instance.prefab || __instance.directory == null) return;
             GameObject[] directory = __instance.directory;
             // Extends the vanilla directory so index 609 exists; new slots are null.
-            if (directory.Length <= PrefabIndex) System.Array.Resize(ref directory, PrefabIndex + 1);
+            if (directory.Length <= PrefabIndex) Array.Resize(ref directory, PrefabIndex + 1);
             // Refuses to overwrite a slot that already holds a different object, leaving both
             // unregistered.
             if ((directory[PrefabIndex] && directory[PrefabIndex] != instance.prefab) ||
